@@ -186,7 +186,7 @@ namespace GarveVo
 
             m_Property.OnElement(m_CurElement);
             // Only reached for exported elements, so BeginElement and EndElement calls stay
-            // balanced only for these; OnElementEnd still calls EndElement for skipped ones.
+            // balanced for these.
             m_Exporter.BeginElement();
             return RenderNodeAction.Proceed;
         }
@@ -250,6 +250,8 @@ namespace GarveVo
         }
         public void OnRPC( RPCNode node )
         {
+            m_Material.OnMaterialForRPC();
+            m_Exporter.Material( m_Material.m_MtlID, m_Material.m_Mtl );
             m_ModelBuffer.OnRPC( m_CurElement );
             m_Exporter.Polymesh( m_ModelBuffer.m_Model );
         }
@@ -447,7 +449,8 @@ namespace GarveVo
         public void OnElementEnd( ElementId elementId )
         {
             m_Remodel.OnElementEnd( elementId );
-            m_Exporter.EndElement();
+            if( m_CurElement != null && m_CurElement.Id == elementId )
+                m_Exporter.EndElement();
             // Pumps the message loop after each element so a cancel action in the UI can be
             // processed during the export.
             System.Windows.Forms.Application.DoEvents(); // for cancelling export progress

@@ -35,8 +35,7 @@ namespace GarveVo
         }
         private string GetAssemblyFilePathName()
         {
-            var path = System.Reflection.Assembly.GetExecutingAssembly().CodeBase;
-            path = path.Substring(8, path.Length - 8);    // 8 = 根目录"file:///" 的长度      
+            var path = System.Reflection.Assembly.GetExecutingAssembly().Location;
 
             return path;
             

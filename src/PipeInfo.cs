@@ -12,14 +12,12 @@ namespace GarveVo
         public ElementId startNodeId = null, endNodeId = null;
         public XYZ startNodePos = null, endNodePos = null;
 
-        /// <summary>
-        /// Only the three strings are stored; the index, node ids and positions keep their field
-        /// defaults, whatever values are passed.
-        /// </summary>
         public PipeInfo(string strPipeTpe, string strPipeTpeName, string strVisibility, int nPipeIndex = -1, ElementId startNodeId = null, ElementId endNodeId = null,
                         XYZ posStartNode = null, XYZ posEndNode = null)
         {
             sPipeTpe = strPipeTpe; sPipeTpeName = strPipeTpeName;  sVisibility = strVisibility;
+            pipeIndex = nPipeIndex; this.startNodeId = startNodeId; this.endNodeId = endNodeId;
+            startNodePos = posStartNode; endNodePos = posEndNode;
         }
     };
 }

@@ -95,7 +95,7 @@ namespace GarveVo.Helpers
         /// </summary>
         public void OnMaterialForRPC()
         {
-            var m_MtlID = @"rpc";
+            m_MtlID = @"rpc";
 
             if (_Keys.ContainsKey(m_MtlID))
             {
