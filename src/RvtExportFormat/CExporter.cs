@@ -159,12 +159,16 @@ namespace RvtExportFormat
         }
         static string Record( string sName, params object[] fields )
         {
-            return string.Join( "\t", new[] { sName }.Concat( fields.Select( f => Convert.ToString( f, CultureInfo.InvariantCulture ) ) ) );
+            return Fields( new object[] { sName }.Concat( fields ).ToArray() );
+        }
+        static string Fields( params object[] fields )
+        {
+            return string.Join( "\t", fields.Select( f => Convert.ToString( f, CultureInfo.InvariantCulture ) ) );
         }
         // a vector as three fields, empty when it is not set
         static string Vector( DataVector v )
         {
-            return v == null ? "\t\t" : Record( Convert.ToString( v.x, CultureInfo.InvariantCulture ), v.y, v.z );
+            return v == null ? "\t\t" : Fields( v.x, v.y, v.z );
         }
         // only the first count values of a reused buffer
         static object[] Take( IList buffer, int count )

@@ -41,23 +41,20 @@ namespace Autodesk.Revit.DB
 
     public class Category
     {
-        internal Category(BuiltInCategory category) { Id = new ElementId((int)category); Name = category.ToString(); }
+        internal Category(BuiltInCategory category) { Id = new ElementId((int)category); }
         public ElementId Id { get; }
-        public string Name { get; }
     }
 
     public class Parameter
     {
         internal object m_Value;
         public double AsDouble() => Convert.ToDouble(m_Value);
-        public string AsString() => m_Value as string;
         public string AsValueString() => m_Value?.ToString();
     }
 
     public class BoundingBoxXYZ
     {
         public XYZ Min { get; set; }
-        public XYZ Max { get; set; }
     }
 
     public class Element
@@ -161,7 +158,7 @@ namespace Autodesk.Revit.DB
         }
 
         public bool IsShared { get; }
-        public override BoundingBoxXYZ get_BoundingBox(View view) => new BoundingBoxXYZ { Min = m_Position, Max = m_Position };
+        public override BoundingBoxXYZ get_BoundingBox(View view) => new BoundingBoxXYZ { Min = m_Position };
     }
 
     public class Material : Element

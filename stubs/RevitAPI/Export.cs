@@ -46,8 +46,7 @@ namespace Autodesk.Revit.DB
 
     public class FaceNode
     {
-        internal FaceNode(Face face) { Face = face; }
-        public Face Face { get; }
+        internal FaceNode() { }
     }
 
     public class LightNode { internal LightNode() { } }
@@ -212,7 +211,7 @@ namespace Autodesk.Revit.DB
                 return;
             foreach (PlanarFace face in solid.Faces)
             {
-                var faceNode = new FaceNode(face);
+                var faceNode = new FaceNode();
                 if (!IncludeGeometricObjects || m_Context.OnFaceBegin(faceNode) == RenderNodeAction.Proceed)
                 {
                     m_Context.OnMaterial(new MaterialNode(m_Document, face.MaterialElementId));

@@ -95,12 +95,12 @@ namespace Autodesk.Revit.DB
         }
 
         public XYZ FaceNormal { get; }
-        public XYZ Origin { get; }
-        public XYZ XVector { get; }
-        public XYZ YVector { get; }
+        XYZ Origin { get; }
+        XYZ XVector { get; }
+        XYZ YVector { get; }
 
         /// <summary>The face parameters of a point on the face.</summary>
-        public UV Project(XYZ point) => new UV((point - Origin).DotProduct(XVector), (point - Origin).DotProduct(YVector));
+        internal UV Project(XYZ point) => new UV((point - Origin).DotProduct(XVector), (point - Origin).DotProduct(YVector));
 
         public override Mesh Triangulate()
         {
@@ -166,7 +166,7 @@ namespace Autodesk.Revit.DB
     public class SolidOptions
     {
         public SolidOptions(ElementId materialId, ElementId graphicsStyleId) { MaterialId = materialId; }
-        public ElementId MaterialId { get; set; }
+        public ElementId MaterialId { get; }
     }
 
     public static class GeometryCreationUtilities

@@ -25,7 +25,6 @@ namespace Autodesk.Revit.DB
         public Element Owner { get; }
         public XYZ Origin { get; }
         public ConnectorType ConnectorType => ConnectorType.End;
-        public bool IsConnected => m_Refs.Count > 0;
         public ConnectorSet AllRefs => new ConnectorSet(m_Refs);
 
         public void ConnectTo(Connector other)
@@ -39,7 +38,6 @@ namespace Autodesk.Revit.DB
     {
         readonly List<Connector> m_Connectors;
         internal ConnectorSet(IEnumerable<Connector> connectors) { m_Connectors = connectors.ToList(); }
-        public int Size => m_Connectors.Count;
         public IEnumerator<Connector> GetEnumerator() => m_Connectors.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }

@@ -5,7 +5,6 @@ namespace Autodesk.Revit.DB
 {
     public class XYZ
     {
-        public XYZ() : this(0, 0, 0) { }
         public XYZ(double x, double y, double z) { X = x; Y = y; Z = z; }
 
         public double X { get; }
@@ -19,9 +18,7 @@ namespace Autodesk.Revit.DB
 
         public static XYZ operator +(XYZ a, XYZ b) => new XYZ(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static XYZ operator -(XYZ a, XYZ b) => new XYZ(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static XYZ operator -(XYZ a) => new XYZ(-a.X, -a.Y, -a.Z);
         public static XYZ operator *(XYZ a, double s) => new XYZ(a.X * s, a.Y * s, a.Z * s);
-        public static XYZ operator *(double s, XYZ a) => a * s;
         public static XYZ operator /(XYZ a, double s) => new XYZ(a.X / s, a.Y / s, a.Z / s);
 
         public double GetLength() => Math.Sqrt(DotProduct(this));
@@ -29,8 +26,6 @@ namespace Autodesk.Revit.DB
         public double DotProduct(XYZ v) => X * v.X + Y * v.Y + Z * v.Z;
         public XYZ CrossProduct(XYZ v) => new XYZ(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X);
         public double DistanceTo(XYZ p) => (this - p).GetLength();
-
-        public override string ToString() => $"({X}, {Y}, {Z})";
     }
 
     public class UV

@@ -80,7 +80,6 @@ namespace Autodesk.Revit.DB.Visual
     {
         readonly List<Asset> m_Assets = new List<Asset>();
         public int Size => m_Assets.Count;
-        public void Insert(Asset asset) => m_Assets.Add(asset);
         public IEnumerator<Asset> GetEnumerator() => m_Assets.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
@@ -92,7 +91,7 @@ namespace Autodesk.Revit.ApplicationServices
     {
         readonly AssetSet m_Appearances = new AssetSet();
         internal Application() { }
-        /// <summary>The library of standard assets; only appearance assets are held.</summary>
+        /// <summary>The library of standard appearance assets, which the stand-in leaves empty.</summary>
         public AssetSet get_Assets(AssetType assetType) => m_Appearances;
     }
 }
