@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using Autodesk.Revit.DB.Visual;
 
@@ -42,22 +43,24 @@ namespace GarveVo.Helpers
 
         bool GetValueFromDouble(Asset asset, string name, out double value)
         {
-            var property = asset[name] as AssetPropertyDouble;
-            value = property == null ? 0 : property.Value;
-            return property != null;
+            return GetValue(asset, name, (AssetPropertyDouble p) => p.Value, out value);
         }
 
         bool GetValueFromInteger(Asset asset, string name, out int value)
         {
-            var property = asset[name] as AssetPropertyInteger;
-            value = property == null ? 0 : property.Value;
-            return property != null;
+            return GetValue(asset, name, (AssetPropertyInteger p) => p.Value, out value);
         }
 
         bool GetValueFromDistance(Asset asset, string name, out double value)
         {
-            var property = asset[name] as AssetPropertyDistance;
-            value = property == null ? 0 : property.Value;
+            return GetValue(asset, name, (AssetPropertyDistance p) => p.Value, out value);
+        }
+
+        // the value of the named property where it is of that kind
+        static bool GetValue<TProperty, TValue>(Asset asset, string name, Func<TProperty, TValue> read, out TValue value) where TProperty : AssetProperty
+        {
+            var property = asset[name] as TProperty;
+            value = property == null ? default(TValue) : read(property);
             return property != null;
         }
 

@@ -47,7 +47,6 @@ namespace RvtExportFormat
 
             Button cancel = new Button { Text = "Cancel", Dock = DockStyle.Fill };
             cancel.Click += ( sender, e ) => m_bIsCanceled = true;
-            
             m_CancelWindow = new Form { Text = "Exporting pipes", Width = 260, Height = 90, FormBorderStyle = FormBorderStyle.FixedToolWindow };
             m_CancelWindow.Controls.Add( cancel );
             m_CancelWindow.Show();
