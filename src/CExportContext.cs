@@ -422,7 +422,7 @@ namespace GarveVo
             }
             // Only the last GeometryInstance transform found is considered here.
             if (transForm != null && instTransform != null)
-                transForm.Multiply(instTransform);
+                transForm = transForm.Multiply(instTransform);
 
             return true;
         }
@@ -440,8 +440,9 @@ namespace GarveVo
         // end instance
         public void OnInstanceEnd( InstanceNode node )
         {
-            // Balances the push in OnInstanceBegin; the pushed transform is not popped here.
+            // Balances the pushes in OnInstanceBegin.
             m_StackIsInstanceRepeated.Pop();
+            _transformStack.Pop();
             m_Exporter.EndInstance();
         }
 
@@ -461,6 +462,7 @@ namespace GarveVo
             // Pop first so the remodeler switches back to the parent document.
             m_StackDocument.Pop();
             m_Remodel.OnChangeDocument(m_StackDocument.Peek());
+            _transformStack.Pop();
 
             m_Exporter.EndLink();
         }

@@ -117,8 +117,8 @@ namespace GarveVo
                 ICollection<ElementId> idAllUnits = filterAllUnits.ToElementIds();
                 ICollection<ElementId> idAllPipede = filterPipes.OfClass(typeof(Pipe)).ToElementIds();
                 // Excluding is applied to the element-instance collector, so element types are
-                // never hidden.
-                ICollection<ElementId> idToShow = filterAllUnits.Excluding(idAllPipede).ToElementIds();  // not pipe
+                // never hidden; it refuses an empty set, so with no pipes every element is hidden.
+                ICollection<ElementId> idToShow = idAllPipede.Count > 0 ? filterAllUnits.Excluding(idAllPipede).ToElementIds() : idAllUnits;  // not pipe
 
                 foreach (var idpip in idAllPipede)
                 {

@@ -36,7 +36,7 @@ namespace GarveVo
         public void WriteValue(string section, string key, string value)
         {
             string value1 = value;
-            // Values over 256 characters go to a temp file, because ReadValue only reads back 255
+            // Values over 256 characters go to a temp file, because ReadValue only reads back 256
             // characters and would cut them off.
             if (value.Length > GetCfgStringMaxLen())
             {
@@ -45,7 +45,7 @@ namespace GarveVo
                 // Write file using StreamWriter
                 using (StreamWriter writer = new StreamWriter(tmpFile, false, Encoding.Default))
                 {
-                    writer.WriteLine(value);
+                    writer.Write(value);
                 }
 
                 // Stored as the flag followed by the temp path, which ReadValue recognises and
@@ -64,14 +64,16 @@ namespace GarveVo
         /// </summary>
         public string ReadValue(string section, string key)
         {
-            StringBuilder temp = new StringBuilder(255);
-            // The buffer holds 255 characters; a missing key comes back as an empty string.
-            int i = GetPrivateProfileString(section, key, "", temp, 255, this.sPath);
+            StringBuilder temp = new StringBuilder(GetCfgStringMaxLen() + 1);
+            // The buffer holds 256 characters and the terminating null; a missing key comes back as
+            // an empty string.
+            int i = GetPrivateProfileString(section, key, "", temp, GetCfgStringMaxLen() + 1, this.sPath);
             var stringValue = temp.ToString();
             if (stringValue.StartsWith(GetStringFileFlag()))
             {
                 // value is path to file with long string
-                stringValue = new StreamReader(stringValue.Substring(GetStringFileFlag().Length), Encoding.Default).ReadLine();
+                using (StreamReader reader = new StreamReader(stringValue.Substring(GetStringFileFlag().Length), Encoding.Default))
+                    stringValue = reader.ReadToEnd();
             }
 
             return stringValue;

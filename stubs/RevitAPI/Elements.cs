@@ -291,6 +291,8 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector WhereElementIsNotElementType() => Where(e => !(e is ElementType));
         public FilteredElementCollector Excluding(ICollection<ElementId> ids)
         {
+            if (ids.Count == 0)
+                throw new ArgumentException("The input collection of ids was empty.", nameof(ids));
             var excluded = new HashSet<ElementId>(ids);
             return Where(e => !excluded.Contains(e.Id));
         }

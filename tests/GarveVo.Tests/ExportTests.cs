@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.DB.Visual;
 using Autodesk.Revit.UI;
@@ -290,6 +291,13 @@ public class ExportTests : IDisposable
         var view = m_Document.ActiveView;
         var shown = new FilteredElementCollector(m_Document).WhereElementIsNotElementType().Where(e => e.Category != null && !e.IsHidden(view));
         Assert.Equal(new[] { "Pipe 1", "Pipe 2" }, shown.Select(e => e.Name));
+
+        // a view with no pipes at all: everything in it is hidden
+        var document = new Document(Path.Combine(m_sFolder, "NoPipes.rvt"));
+        var conduit = new Conduit(document, XYZ.Zero, new XYZ(5, 0, 0), 0.1);
+        var uiDocument = new UIDocument(document) { ActiveView = new View3D(document) };
+        Assert.Equal(Result.Succeeded, Program.Run("Hide all but pipes", uiDocument, out message));
+        Assert.True(conduit.IsHidden(uiDocument.ActiveView));
     }
 
     [Theory]
@@ -311,14 +319,17 @@ public class ExportTests : IDisposable
     }
 
     [Fact]
-    public void IniFile_KeepsAValueOver256CharactersWhole()
+    public void IniFile_KeepsLongValuesWhole()
     {
         var ini = new IniFile(Path.Combine(m_sFolder, "long.ini"));
-        string value = new string('x', 300) + "end";
+        string value = new string('x', 300) + "\nend";
+        string inline = new string('y', 256);
         ini.WriteValue("Section", "Long", value);
+        ini.WriteValue("Section", "Inline", inline);
         ini.WriteValue("Section", "Short", "short");
 
         Assert.Equal(value, ini.ReadValue("Section", "Long"));
+        Assert.Equal(inline, ini.ReadValue("Section", "Inline"));
         Assert.Equal("short", ini.ReadValue("Section", "Short"));
         Assert.Equal("", ini.ReadValue("Section", "Missing"));
     }
