@@ -67,7 +67,7 @@ namespace GarveVo
             StringBuilder temp = new StringBuilder(GetCfgStringMaxLen() + 1);
             // The buffer holds 256 characters and the terminating null; a missing key comes back as
             // an empty string.
-            int i = GetPrivateProfileString(section, key, "", temp, GetCfgStringMaxLen() + 1, this.sPath);
+            int i = GetPrivateProfileString(section, key, "", temp, temp.Capacity, this.sPath);
             var stringValue = temp.ToString();
             if (stringValue.StartsWith(GetStringFileFlag()))
             {
