@@ -79,9 +79,9 @@ namespace GarveVo
             PipeInfo pipe;
             NodeInfo node;
             if( m_mapPipes.TryGetValue( element.Id, out pipe ) )
-                pipe.pipeIndex = m_Exporter.SetElementProperty( pipe.sPipeTpe, pipe.sPipeTpeName, pipe.sVisibility );
+                pipe.pipeIndex = m_Exporter.SetElementProperty( pipe.sPipeType, pipe.sPipeTypeName, pipe.sVisibility );
             else if( m_mapNodes.TryGetValue( element.Id, out node ) )
-                node.nodeIndex = m_Exporter.SetElementProperty( node.sPipeTpe, node.sPipeTpeName, node.sVisibility );
+                node.nodeIndex = m_Exporter.SetElementProperty( node.sPipeType, node.sPipeTypeName, node.sVisibility );
         }
 
         // one entry per pipe that meets at least one node
@@ -99,8 +99,8 @@ namespace GarveVo
                     nEndNodeIndex   = GetNodeIndex( pipe.endNodeId ),
                     StartPos        = ToSurvey( pipe.startNodePos ),
                     EndPos          = ToSurvey( pipe.endNodePos ),
-                    sPipeTpe        = pipe.sPipeTpe,
-                    sPipeTpeName    = pipe.sPipeTpeName
+                    sPipeType       = pipe.sPipeType,
+                    sPipeTypeName   = pipe.sPipeTypeName
                 } );
             }
             return topology;

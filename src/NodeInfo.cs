@@ -3,16 +3,16 @@ namespace GarveVo
     // info to determine the nodes
     public class NodeInfo
     {
-        public string sPipeTpe, sPipeTpeName;
+        public string sPipeType, sPipeTypeName;
         public string sVisibility;
         public int nodeIndex = -1;
 
         /// <summary>
         /// nodeIndex stays -1 until assigned elsewhere.
         /// </summary>
-        public NodeInfo(string strPipeTpe, string strPipeTpeName, string strVisibility)
+        public NodeInfo(string strPipeType, string strPipeTypeName, string strVisibility)
         {
-            sPipeTpe = strPipeTpe; sPipeTpeName = strPipeTpeName; sVisibility = strVisibility;
+            sPipeType = strPipeType; sPipeTypeName = strPipeTypeName; sVisibility = strVisibility;
         }
     };
 }

@@ -147,7 +147,7 @@ namespace RvtExportFormat
             foreach( Pipe_NodeConn pipe in topology )
             {
                 Write( "Topology", pipe.nPipeIndex, pipe.nStartNodeIndex, pipe.nEndNodeIndex, Vector( pipe.StartPos ), Vector( pipe.EndPos ),
-                       pipe.sPipeTpe, pipe.sPipeTpeName );
+                       pipe.sPipeType, pipe.sPipeTypeName );
             }
         }
 

@@ -67,6 +67,6 @@ namespace RvtExportFormat
     {
         public int          nPipeIndex, nStartNodeIndex, nEndNodeIndex;
         public DataVector   StartPos, EndPos;
-        public string       sPipeTpe, sPipeTpeName;
+        public string       sPipeType, sPipeTypeName;
     }
 }
