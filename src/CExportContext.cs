@@ -78,11 +78,11 @@ namespace GarveVo
         {
             // Survey and project base points are read before Begin so the exporter has the
             // coordinate data when the file starts.
-            var findedBasePoint = new FilteredElementCollector(m_StackDocument.Peek())
+            var basePoints = new FilteredElementCollector(m_StackDocument.Peek())
                     .OfClass(typeof(BasePoint))
                     .Cast<BasePoint>();
-            XYZ trueNorth = null;
-            foreach (var basePoint in findedBasePoint)
+            XYZ surveyCoord = null;
+            foreach (var basePoint in basePoints)
             {
                 Parameter pEastWest  = basePoint.get_Parameter( BuiltInParameter.BASEPOINT_EASTWEST_PARAM );
                 Parameter pNorthSouth = basePoint.get_Parameter( BuiltInParameter.BASEPOINT_NORTHSOUTH_PARAM );
@@ -98,7 +98,7 @@ namespace GarveVo
                         // passed as the survey point's position.
                         XYZ min = basePoint.get_BoundingBox( null ).Min;
                         m_Exporter.SetSurveyPoint( basePoint.UniqueId, pEastWest.AsDouble(), pNorthSouth.AsDouble(), pElevation.AsDouble(), min.X, min.Y, min.Z );
-                        trueNorth = new XYZ(pEastWest.AsDouble(), pNorthSouth.AsDouble(), pElevation.AsDouble());
+                        surveyCoord = new XYZ(pEastWest.AsDouble(), pNorthSouth.AsDouble(), pElevation.AsDouble());
                     }
                     else if (pAngle != null)
                     {
@@ -112,8 +112,8 @@ namespace GarveVo
             // Pipes and nodes are collected up front because OnElementBegin filters every element
             // against this set.
             m_Property.CollectPipesAndNodes();
-            if (trueNorth != null)
-                m_Property.SetSurveyCoord(trueNorth);
+            if (surveyCoord != null)
+                m_Property.SetSurveyCoord(surveyCoord);
 
             // Clear guards against a previous export leaving transforms behind when the context is
             // reused.
@@ -230,7 +230,7 @@ namespace GarveVo
             // remodeled model has not already been sent.
             if( !m_StackIsInstanceRepeated.Peek() && !m_bIsElementRemodeled )
             {
-                RvtExportFormat.DataModel currentPolymesh = null;
+                DataModel currentPolymesh = null;
                 // whether current element or something its element is remodeled
                 if( m_Remodel.IsCurElementRemodeled() )
                 {
@@ -261,47 +261,47 @@ namespace GarveVo
         /*------------------------------------------------------------------------------------------
          * store vertex, normal, and uv information in different array lists
          * ---------------------------------------------------------------------------------------*/
-        public Face FindBottomFace( Solid solid, Transform transFormIn, ref System.Collections.Generic.IList<XYZ> arrListFace,
-                                    ref System.Collections.Generic.IList<XYZ> arrNormal, ref System.Collections.Generic.IList<UV> arrUv )
+        public Face CollectPlanarFaces( Solid solid, Transform transFormIn, ref IList<XYZ> arrListFace,
+                                        ref IList<XYZ> arrNormal, ref IList<UV> arrUv )
         {
-            PlanarFace planarFaceFinded = null;
+            PlanarFace planarFace = null;
             foreach (var face in solid.Faces)
             {
-                 planarFaceFinded = face as PlanarFace;
-                if (null == planarFaceFinded)
+                planarFace = face as PlanarFace;
+                if (null == planarFace)
                 {
                     continue;
                 }
-                int nCurTriCount = planarFaceFinded.Triangulate().NumTriangles;
+                int nCurTriCount = planarFace.Triangulate().NumTriangles;
 
                 for (int i=0; i< nCurTriCount; i++)
                 {
-                    arrNormal.Add(planarFaceFinded.FaceNormal);
+                    arrNormal.Add(planarFace.FaceNormal);
 
-                    arrUv.Add( planarFaceFinded.Reference.UVPoint );
+                    arrUv.Add( planarFace.Reference.UVPoint );
                     XYZ pointCur; XYZ pointTransformed; 
                     if ( transFormIn!=null )
                     {
                        // transFormIn maps each vertex into the target space; with null the
                        // vertices stay in the solid's own coordinates.
-                       pointCur = planarFaceFinded.Triangulate().get_Triangle(i).get_Vertex(0);
+                       pointCur = planarFace.Triangulate().get_Triangle(i).get_Vertex(0);
                        pointTransformed = transFormIn.OfPoint(pointCur); arrListFace.Add(pointTransformed);
 
-                       pointCur = planarFaceFinded.Triangulate().get_Triangle(i).get_Vertex(1);
+                       pointCur = planarFace.Triangulate().get_Triangle(i).get_Vertex(1);
                        pointTransformed = transFormIn.OfPoint(pointCur); arrListFace.Add(pointTransformed);
 
-                       pointCur = planarFaceFinded.Triangulate().get_Triangle(i).get_Vertex(2);
+                       pointCur = planarFace.Triangulate().get_Triangle(i).get_Vertex(2);
                        pointTransformed = transFormIn.OfPoint(pointCur); arrListFace.Add(pointTransformed);
                     }
                     else
                     {
-                        arrListFace.Add(planarFaceFinded.Triangulate().get_Triangle(i).get_Vertex(0));
-                        arrListFace.Add(planarFaceFinded.Triangulate().get_Triangle(i).get_Vertex(1));
-                        arrListFace.Add(planarFaceFinded.Triangulate().get_Triangle(i).get_Vertex(2));
+                        arrListFace.Add(planarFace.Triangulate().get_Triangle(i).get_Vertex(0));
+                        arrListFace.Add(planarFace.Triangulate().get_Triangle(i).get_Vertex(1));
+                        arrListFace.Add(planarFace.Triangulate().get_Triangle(i).get_Vertex(2));
                     }
                 }
             }
-            return planarFaceFinded;
+            return planarFace;
         }
         /// <summary>
         /// Custom polymesh export
@@ -309,12 +309,12 @@ namespace GarveVo
         /// <param name="arrListFace">Polymesh's triangle vertices (3 consecutive points per triangle)</param>
         /// <param name="arrNormal">Polymesh's normal buffer (one normal per triangle).</param>
         /// <param name="arrUv">Polymesh's uv buffer (container for 2-element UV instances)</param>
-        public void CustomOnPolymesh( System.Collections.Generic.IList<XYZ> arrListFace, System.Collections.Generic.IList<XYZ> arrNormal,
-                                      System.Collections.Generic.IList<UV> arrUv )
+        public void CustomOnPolymesh( IList<XYZ> arrListFace, IList<XYZ> arrNormal,
+                                      IList<UV> arrUv )
         {
             if( !m_StackIsInstanceRepeated.Peek() && !m_bIsElementRemodeled )
             {
-                RvtExportFormat.DataModel currentPolymesh = null;
+                DataModel currentPolymesh = null;
                 // whether current element or something its element is remodeled
                 if( m_Remodel.IsCurElementRemodeled() )
                 {
@@ -370,18 +370,17 @@ namespace GarveVo
         /// <param name="nInstanceId">The value representing the instance's symbol id</param>
         /// <param name="transForm">Current transform matrix</param>
         /// <returns> successfully to get geometry data then return true, else return false </returns>
-        public bool GetElementGeoData( ref System.Collections.Generic.IList<XYZ> arrListFace, ref System.Collections.Generic.IList<XYZ> arrNormal,
-                                       ref System.Collections.Generic.IList<UV> arrUv, ref bool bIsInstance, ref int nInstanceId, ref Transform transForm )
+        public bool GetElementGeoData( ref IList<XYZ> arrListFace, ref IList<XYZ> arrNormal,
+                                       ref IList<UV> arrUv, ref bool bIsInstance, ref int nInstanceId, ref Transform transForm )
         {
-            Element tempElement = m_CurElement;
             Options options = new Options();
-            // ComputeReferences is required because FindBottomFace reads each face's Reference.
+            // ComputeReferences is required because CollectPlanarFaces reads each face's Reference.
             options.ComputeReferences = true; options.DetailLevel = ViewDetailLevel.Fine;
 
             GeometryElement geometryElem;
-            if (tempElement is FamilyInstance)
+            if (m_CurElement is FamilyInstance)
             {
-                FamilyInstance myInstance = tempElement as FamilyInstance;
+                FamilyInstance myInstance = m_CurElement as FamilyInstance;
                 geometryElem = myInstance.get_Geometry(options);
 
                 bIsInstance = true;
@@ -390,7 +389,7 @@ namespace GarveVo
             }
             else
             {
-                geometryElem = tempElement.get_Geometry(options);
+                geometryElem = m_CurElement.get_Geometry(options);
             }
             
             Transform instTransform = null;
@@ -401,7 +400,7 @@ namespace GarveVo
                     Solid solid = geomObj as Solid;
                     // Solids are passed with a null transform, so vertices stay in the coordinates
                     // the geometry was returned in.
-                    FindBottomFace(solid, null, ref arrListFace, ref arrNormal, ref arrUv);
+                    CollectPlanarFaces(solid, null, ref arrListFace, ref arrNormal, ref arrUv);
                 }
                 else if (geomObj is GeometryInstance)
                 {
@@ -415,7 +414,7 @@ namespace GarveVo
                             Solid solid = geomSymbol as Solid;
                             // Instance solids with no faces are skipped.
                             if (solid.Faces.Size > 0)
-                                FindBottomFace(solid, null, ref arrListFace, ref arrNormal, ref arrUv);
+                                CollectPlanarFaces(solid, null, ref arrListFace, ref arrNormal, ref arrUv);
                         }
                     }
                 }
@@ -476,7 +475,7 @@ namespace GarveVo
         #region // Finish
         public void Finish()
         {
-            List<RvtExportFormat.Pipe_NodeConn> pipeTopology = m_Property.GetPipeTopology();
+            List<Pipe_NodeConn> pipeTopology = m_Property.GetPipeTopology();
             // The pipe topology is written only if some connections were found, and always before
             // End closes the export.
             if( pipeTopology != null && pipeTopology.Count > 0 )
