@@ -11,7 +11,7 @@ namespace GarveVo
     // get the vertex, normal, and face index buffer
     class CModel
     {
-        public RvtExportFormat.DataModel m_Model = new RvtExportFormat.DataModel();
+        public DataModel m_Model = new DataModel();
         public CModel() { }
 
         // Reset the element counts of the data model, the buffers are kept for reuse
@@ -122,8 +122,8 @@ namespace GarveVo
         /// <param name="arrListFace">All the triangle's vertices </param>
         /// <param name="arrNormal">All the normal</param>
         /// <param name="arrUv">All the uv</param>
-        public void OnPolymeshCustom( System.Collections.Generic.IList<XYZ> arrListFace, System.Collections.Generic.IList<XYZ> arrNormal,
-                                      System.Collections.Generic.IList<UV> arrUv )
+        public void OnPolymeshCustom( IList<XYZ> arrListFace, IList<XYZ> arrNormal,
+                                      IList<UV> arrUv )
         {
             ResetModel();
             if (arrListFace.Count == 0 || arrNormal.Count == 0)
