@@ -35,10 +35,7 @@ namespace GarveVo
         }
         private string GetAssemblyFilePathName()
         {
-            var path = System.Reflection.Assembly.GetExecutingAssembly().Location;
-
-            return path;
-            
+            return System.Reflection.Assembly.GetExecutingAssembly().Location;
         }
         private string GetAssemblyPathName()
         {
@@ -92,7 +89,7 @@ namespace GarveVo
                 Enabled = 1;   // default 
             }
 
-             m_bIsEnabled = Enabled==0?false:true;
+            m_bIsEnabled = Enabled != 0;
             //--------------------------- check end -------------------------
             // write parameter to ini.
             //----------------------------
@@ -115,17 +112,17 @@ namespace GarveVo
 
 
                 ICollection<ElementId> idAllUnits = filterAllUnits.ToElementIds();
-                ICollection<ElementId> idAllPipede = filterPipes.OfClass(typeof(Pipe)).ToElementIds();
+                ICollection<ElementId> idAllPipes = filterPipes.OfClass(typeof(Pipe)).ToElementIds();
                 // Excluding is applied to the element-instance collector, so element types are
                 // never hidden; it refuses an empty set, so with no pipes every element is hidden.
-                ICollection<ElementId> idToShow = idAllPipede.Count > 0 ? filterAllUnits.Excluding(idAllPipede).ToElementIds() : idAllUnits;  // not pipe
+                ICollection<ElementId> idToHide = idAllPipes.Count > 0 ? filterAllUnits.Excluding(idAllPipes).ToElementIds() : idAllUnits;  // not pipe
 
-                foreach (var idpip in idAllPipede)
+                foreach (var idPipe in idAllPipes)
                 {
                     
-                    if (idAllUnits.Contains(idpip))
+                    if (idAllUnits.Contains(idPipe))
                     {
-                        Debugger.Log(0, "", "OMGDBG - Contains ID = " + idpip.ToString() + "\r\n");
+                        Debugger.Log(0, "", "OMGDBG - Contains ID = " + idPipe.ToString() + "\r\n");
                     }
                 }
 
@@ -136,7 +133,7 @@ namespace GarveVo
                     ICollection<ElementId> idLst = new List<ElementId>();
                     // Elements go one at a time so that one that cannot be hidden throws on its
                     // own and the rest still get hidden.
-                    foreach (var id in idToShow)
+                    foreach (var id in idToHide)
                     {
                         idLst.Clear();
                         idLst.Add(id);
@@ -187,13 +184,13 @@ namespace GarveVo
             // build pipe model
 
             var Dir = EndPoint - BeginPoint;     // move vector
-            var Dir_ = Dir.Normalize();
+            var DirUnit = Dir.Normalize();
             // The helper axis is the basis vector least aligned with the pipe, so the cross
             // product below never comes out near zero.
-            var axis = Math.Abs(Dir_.DotProduct(XYZ.BasisX)) < Math.Abs(Dir_.DotProduct(XYZ.BasisY))  // 计算一个不与给定向量平行的法线
+            var axis = Math.Abs(DirUnit.DotProduct(XYZ.BasisX)) < Math.Abs(DirUnit.DotProduct(XYZ.BasisY))  // 计算一个不与给定向量平行的法线
                     ? XYZ.BasisX : XYZ.BasisY;
 
-            XYZ circleDir = Dir_.CrossProduct(axis).Normalize();  // 一个切向量，以此开始构造圆柱体的轮廓
+            XYZ circleDir = DirUnit.CrossProduct(axis).Normalize();  // 一个切向量，以此开始构造圆柱体的轮廓
 
             // The diameter is halved to get the radius of the first profile point.
             XYZ  initialCircleOrg = BeginPoint + circleDir * diameter / 2;
@@ -205,19 +202,19 @@ namespace GarveVo
 
             for (int i = 0; i < m_nSampleCount; i++)
             {
-                var transform = Transform.CreateRotationAtPoint(Dir_,  i*angleBetweenVertex, BeginPoint);
+                var transform = Transform.CreateRotationAtPoint(DirUnit,  i*angleBetweenVertex, BeginPoint);
 
-                var a =transform.OfPoint(initialCircleOrg);
+                var pointBegin = transform.OfPoint(initialCircleOrg);
               
-                var a_ = a + Dir;
+                var pointEnd = pointBegin + Dir;
                 
-                model.VertexBuffer[i*3] = a.X;
-                model.VertexBuffer[i * 3+1] = a.Y;
-                model.VertexBuffer[i * 3+2] = a.Z;
+                model.VertexBuffer[i*3] = pointBegin.X;
+                model.VertexBuffer[i * 3+1] = pointBegin.Y;
+                model.VertexBuffer[i * 3+2] = pointBegin.Z;
 
-                model.VertexBuffer[indexEnd + i*3] = a_.X;
-                model.VertexBuffer[indexEnd + i * 3 + 1] = a_.Y;
-                model.VertexBuffer[indexEnd + i * 3 + 2] = a_.Z;
+                model.VertexBuffer[indexEnd + i*3] = pointEnd.X;
+                model.VertexBuffer[indexEnd + i * 3 + 1] = pointEnd.Y;
+                model.VertexBuffer[indexEnd + i * 3 + 2] = pointEnd.Z;
 
                 // The radial direction turned by the same angle serves as the smooth outward
                 // normal at both ends of that seam.
@@ -281,18 +278,18 @@ namespace GarveVo
             {
                 Dictionary<ElementId, DataModel> mapID2Model = new Dictionary<ElementId, DataModel>();
                 // pipes
-                var vElementCurvaPipes = new List<Element>();
+                var vElementPipes = new List<Element>();
                 {
                     FilteredElementCollector collectorPipes = new FilteredElementCollector(Doc);
-                    vElementCurvaPipes.AddRange(collectorPipes.OfClass(typeof(Pipe)).ToElements());
-                    foreach (var CurvaPipe in vElementCurvaPipes)
+                    vElementPipes.AddRange(collectorPipes.OfClass(typeof(Pipe)).ToElements());
+                    foreach (var elementPipe in vElementPipes)
                     {
                         // get position 
 
-                        Pipe pipe = CurvaPipe as Pipe;
+                        Pipe pipe = elementPipe as Pipe;
 
                         // A pipe without a curve location throws here.
-                        var line = (CurvaPipe.Location as LocationCurve).Curve;
+                        var line = (elementPipe.Location as LocationCurve).Curve;
 
                         var pipePS = line.GetEndPoint(0);
                         var pipePE = line.GetEndPoint(1);
@@ -308,24 +305,24 @@ namespace GarveVo
 
                     // conduits
 
-                    var vElementCurva = new List<Element>();
+                    var vElementConduits = new List<Element>();
                     FilteredElementCollector collectorConduits = new FilteredElementCollector(Doc);
-                    vElementCurva.AddRange(collectorConduits.OfClass(typeof(Conduit)).ToElements());
-                    foreach (var Curva in vElementCurva)
+                    vElementConduits.AddRange(collectorConduits.OfClass(typeof(Conduit)).ToElements());
+                    foreach (var elementConduit in vElementConduits)
                     {
                         // get position 
 
-                        Conduit pipe = Curva as Conduit;
+                        Conduit conduit = elementConduit as Conduit;
 
-                        var line = (Curva.Location as LocationCurve).Curve;
+                        var line = (elementConduit.Location as LocationCurve).Curve;
 
                         var pipePS = line.GetEndPoint(0);
                         var pipePE = line.GetEndPoint(1);
 
-                        var pipe_diameter = pipe.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM).AsDouble();
+                        var pipe_diameter = conduit.get_Parameter(BuiltInParameter.RBS_CONDUIT_DIAMETER_PARAM).AsDouble();
 
                         DataModel model = BuildPipeModel(pipePS, pipePE, pipe_diameter);
-                        mapID2Model.Add(pipe.Id, model);
+                        mapID2Model.Add(conduit.Id, model);
 
                     }
                     m_mapDoc_IDModel.Add(Doc.PathName, mapID2Model);
