@@ -35,7 +35,7 @@ namespace GarveVo
         /// </summary>
         public void WriteValue(string section, string key, string value)
         {
-            string value1 = value;
+            string storedValue = value;
             // Values over 256 characters go to a temp file, because ReadValue only reads back 256
             // characters and would cut them off.
             if (value.Length > GetCfgStringMaxLen())
@@ -50,10 +50,10 @@ namespace GarveVo
 
                 // Stored as the flag followed by the temp path, which ReadValue recognises and
                 // follows.
-                value1 = GetStringFileFlag() + tmpFile;
+                storedValue = GetStringFileFlag() + tmpFile;
             }
 
-            WritePrivateProfileString(section, key, value1, this.sPath);
+            WritePrivateProfileString(section, key, storedValue, this.sPath);
 
             // flush the cached ini file
             WritePrivateProfileString(null, null, null, null);
@@ -67,7 +67,7 @@ namespace GarveVo
             StringBuilder temp = new StringBuilder(GetCfgStringMaxLen() + 1);
             // The buffer holds 256 characters and the terminating null; a missing key comes back as
             // an empty string.
-            int i = GetPrivateProfileString(section, key, "", temp, temp.Capacity, this.sPath);
+            GetPrivateProfileString(section, key, "", temp, temp.Capacity, this.sPath);
             var stringValue = temp.ToString();
             if (stringValue.StartsWith(GetStringFileFlag()))
             {
