@@ -27,8 +27,8 @@ namespace GarveVo.Helpers
             _IncludeTexture = includeTexture;
 
             RegistryKey LocalMachine = Registry.LocalMachine;
-            // Reads the texture library root from the 64-bit registry view; if the key or value is
-            // missing this throws and the helper cannot be built.
+            // Reads the texture library root from the registry's 32-bit (Wow6432Node) branch; if the
+            // key or value is missing this throws and the helper cannot be built.
             RegistryKey OptionsReg = LocalMachine.OpenSubKey(@"SOFTWARE\Wow6432Node\Autodesk\ADSKAdvancedTextureLibrary\1");
 
             _textureFolder = OptionsReg.GetValue("LibraryPaths").ToString();
@@ -197,7 +197,7 @@ namespace GarveVo.Helpers
             }
             else
             {
-                RvtExportFormat.DataVector color;
+                DataVector color;
                 // A property that is not a 4-d double array makes the helper below throw.
                 if (GetColorFromDoubleArray4d(material, "generic_diffuse", out color))
                 {
@@ -205,7 +205,7 @@ namespace GarveVo.Helpers
                 }
                 else
                 {
-                    m_Mtl.Color = new RvtExportFormat.DataVector(0.6, 0.6, 0.6);
+                    m_Mtl.Color = new DataVector(0.6, 0.6, 0.6);
                 }
 
             }
@@ -290,16 +290,16 @@ namespace GarveVo.Helpers
                     // 0..255 and scaled, so 128 becomes about 0.502.
                     if (dc.color[0] <= 1.0f && dc.color[1] <= 1.0f && dc.color[2] <= 1.0f)
                     {
-                        m_Mtl.Color = new RvtExportFormat.DataVector(Math.Min(1.0, (dc.color[0]) * 1.0f), Math.Min(1.0, (dc.color[1]) * 1.0f), Math.Min(1.0, (dc.color[2]) * 1.0f));
+                        m_Mtl.Color = new DataVector(Math.Min(1.0, dc.color[0]), Math.Min(1.0, dc.color[1]), Math.Min(1.0, dc.color[2]));
                     }
                     else
                     {
-                        m_Mtl.Color = new RvtExportFormat.DataVector(Math.Min(1.0, (dc.color[0] / 255.0) * 1.0), Math.Min(1.0, (dc.color[1] / 255.0) * 1.0), Math.Min(1.0, (dc.color[2] / 255.0) * 1.0));
+                        m_Mtl.Color = new DataVector(Math.Min(1.0, dc.color[0] / 255.0), Math.Min(1.0, dc.color[1] / 255.0), Math.Min(1.0, dc.color[2] / 255.0));
                     }
                 }
                 else
                 {
-                    m_Mtl.Color = new RvtExportFormat.DataVector(0.313725, 0.313725, 0.313725);
+                    m_Mtl.Color = new DataVector(0.313725, 0.313725, 0.313725);
                 }
             }
 
@@ -345,7 +345,7 @@ namespace GarveVo.Helpers
 
                         if (connProperty != null)
                         {
-                            DataTexture texture = GextTextureInfo(connProperty as Asset, 1);
+                            DataTexture texture = GetTextureInfo(connProperty as Asset, 1);
                             if (texture != null)
                             {
                                 textureList.Add(texture);
@@ -372,7 +372,7 @@ namespace GarveVo.Helpers
 
                         if (connProperty != null)
                         {
-                            DataTexture texture = GextTextureInfo(connProperty as Asset, 0);
+                            DataTexture texture = GetTextureInfo(connProperty as Asset, 0);
                             if (texture != null)
                             {
                                 textureList.Add(texture);
@@ -409,7 +409,7 @@ namespace GarveVo.Helpers
             }
         }
 
-        private DataTexture GextTextureInfo(Asset asset, int textureType)
+        private DataTexture GetTextureInfo(Asset asset, int textureType)
         {
             if (!GetTextureFilePath(asset, "unifiedbitmap_Bitmap", out var texture))
             {
@@ -479,12 +479,12 @@ namespace GarveVo.Helpers
             }
         }
 
-        RvtExportFormat.DataVector FromColor(Color c)
+        DataVector FromColor(Color c)
         {
-            return new RvtExportFormat.DataVector(c.Red / 255.0, c.Green / 255.0, c.Blue / 255.0);
+            return new DataVector(c.Red / 255.0, c.Green / 255.0, c.Blue / 255.0);
         }
 
-        bool GetColorFromDoubleArray4d(Asset asset, string propName, out RvtExportFormat.DataVector result)
+        bool GetColorFromDoubleArray4d(Asset asset, string propName, out DataVector result)
         {
             var prop = asset[propName];
 
@@ -498,7 +498,7 @@ namespace GarveVo.Helpers
             // Only the first three components are used; the fourth is dropped.
             IList<double> vals = array.GetValueAsDoubles();
 
-            result = new RvtExportFormat.DataVector(vals[0], vals[1], vals[2]);
+            result = new DataVector(vals[0], vals[1], vals[2]);
 
             return true;
         }
@@ -511,38 +511,38 @@ namespace GarveVo.Helpers
             if (filename.Contains(@"/\"))
                 filename = filename.Split(new[] { @"/\" }, StringSplitOptions.RemoveEmptyEntries).Last();
             filename = filename.Replace(@"\", "/");
-            string r;//The full texture file path.
+            string fullPath;
             if (filename.StartsWith("1/Mats/", StringComparison.OrdinalIgnoreCase) || 
                 filename.StartsWith("2/Mats/", StringComparison.OrdinalIgnoreCase) || 
                 filename.StartsWith("3/Mats/", StringComparison.OrdinalIgnoreCase))//Just for R2014.
             {
-                r = Path.Combine(_textureFolder, filename);//C:/Users/Public/Documents/Autodesk/Revit/Addins/2014/ADSKMaterialsLibrary/1/Mats/xxx.jpg
+                fullPath = Path.Combine(_textureFolder, filename);//C:/Users/Public/Documents/Autodesk/Revit/Addins/2014/ADSKMaterialsLibrary/1/Mats/xxx.jpg
             }
             else if (!filename.Contains("/") && !filename.Contains("\\"))
             {
                 // A bare file name is looked for in the 3, 2 and 1 library folders, in that order.
-                r = Path.Combine(Path.Combine(_textureFolder, "3/Mats/"), filename);
-                if (!File.Exists(r))
+                fullPath = Path.Combine(Path.Combine(_textureFolder, "3/Mats/"), filename);
+                if (!File.Exists(fullPath))
                 {
-                    r = Path.Combine(Path.Combine(_textureFolder, "2/Mats/"), filename);
-                    if (!File.Exists(r))
+                    fullPath = Path.Combine(Path.Combine(_textureFolder, "2/Mats/"), filename);
+                    if (!File.Exists(fullPath))
                     {
-                        r = Path.Combine(Path.Combine(_textureFolder, "1/Mats/"), filename);
+                        fullPath = Path.Combine(Path.Combine(_textureFolder, "1/Mats/"), filename);
                     }
                 }
             }
             else//Maybe a obsolete texture file path. Assume that Revit can find the new one by utilizing this one.
             {
-                r = filename;
+                fullPath = filename;
             }
 
             // Returns null when no file exists at the resolved path.
-            if (!File.Exists(r))
+            if (!File.Exists(fullPath))
             {
                 return null;
             }
 
-            return r;
+            return fullPath;
         }
     }
 }
